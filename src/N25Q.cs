@@ -1067,7 +1067,7 @@ namespace FPGA_Update
             if (!retval)
                 return retval;
 
-            retval = (FlashDataRead(0, rData, 100, SPI_FLASH_INS_READ) == ReturnType.Flash_Success);
+            retval = (FlashDataRead(address, rData, 100, SPI_FLASH_INS_READ) == ReturnType.Flash_Success);
             Buffer.BlockCopy(rData, 0, ReadBuf, 0, num);
             return retval;
         }
