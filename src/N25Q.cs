@@ -303,7 +303,7 @@ namespace FPGA_Update
                     byte ucStatusRegister = 0;
                     do
                     {
-                        FlashReadStatusRegister(ref ucStatusRegister);
+                        if (!FlashReadStatusRegister(ref ucStatusRegister)) return false;
                         checkStatusCnt++;
                     } while ((~ucStatusRegister & SPI_FLASH_WEL) != 0);
                 }
@@ -1026,14 +1026,20 @@ namespace FPGA_Update
             FlashUnlockAllSector();
 
             // 4. Erase block: enable write, erase sectors, wait till erase done
-            uint FlashWriteCount = (uint)(fs.Length + FlashSectorSize) / SPICR_EMODE;
+            uint FlashWriteCount = (uint)(fs.Length + FlashSectorSize - 1) / SPICR_EMODE;
             SetLabelValue(lbl, "Erasing Flash Sectors...");
             SetProcValue(pbr,0);
             SetProcMaxValue(pbr, (int)FlashWriteCount);
             for (uint ndx = 0; ndx < FlashWriteCount; ndx++)
             {
                 SetProcValue(pbr, (int)ndx);
-                FlashSectorErase(ndx);
+                retval = (FlashSectorErase(ndx) == ReturnType.Flash_Success);
+                if (!retval)
+                {
+                    SetLabelValue(lbl, "Error: Erase Flash Sectors Failed!");
+                    fs.Close();
+                    return retval;
+                }
             }
 
             // 5. after erase sectors, program fpga_image.bin
