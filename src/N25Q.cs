@@ -540,7 +540,7 @@ namespace FPGA_Update
         {
             uint lBytesWritten = 0;
             uint lAddressTemp;
-            byte ucFlaglastateRegister = 0;
+            byte ucFlagStatusRegister = 0;
             if (uscSectorNr >= FlashSectorCount) return ReturnType.Flash_SectorNrInvalid;
 
             lAddressTemp = BlockOffset(uscSectorNr);
@@ -574,9 +574,9 @@ namespace FPGA_Update
                 return ReturnType.Flash_OperationTimeOut;
             }
             WAIT_TILL_Instruction_EXECUTION_COMPLETE(1);
-            FlashReadFlagStatusRegister(ref ucFlaglastateRegister);
+            FlashReadFlagStatusRegister(ref ucFlagStatusRegister);
             FlashClearFlagStatusRegister();
-            if (((ucFlaglastateRegister & SPI_FSR_PROT) != 0) && ((ucFlaglastateRegister & SPI_FSR_ERASE) != 0))
+            if (((ucFlagStatusRegister & SPI_FSR_PROT) != 0) && ((ucFlagStatusRegister & SPI_FSR_ERASE) != 0))
                 return ReturnType.Flash_SectorProtected;
             return ReturnType.Flash_Success;
         }
@@ -586,7 +586,7 @@ namespace FPGA_Update
             uint FlashSectorEraseLength = 5;
             uint lBytesWritten = 0;
             uint lAddressTemp;
-            byte ucFlaglastateRegister = 0;
+            byte ucFlagStatusRegister = 0;
 
             if (uscSectorNr >= FlashSubSectorCount) return ReturnType.Flash_SectorNrInvalid;
             lAddressTemp = (uscSectorNr << (int)FlashSubSectorSize_bit);
@@ -618,9 +618,9 @@ namespace FPGA_Update
                 return ReturnType.Flash_OperationTimeOut;
             }
             WAIT_TILL_Instruction_EXECUTION_COMPLETE(1);
-            FlashReadFlagStatusRegister(ref ucFlaglastateRegister);
+            FlashReadFlagStatusRegister(ref ucFlagStatusRegister);
             FlashClearFlagStatusRegister();
-            if (((ucFlaglastateRegister & SPI_FSR_PROT) != 0) && ((ucFlaglastateRegister & SPI_FSR_ERASE) != 0))
+            if (((ucFlagStatusRegister & SPI_FSR_PROT) != 0) && ((ucFlagStatusRegister & SPI_FSR_ERASE) != 0))
                 return ReturnType.Flash_SectorProtected;
             return ReturnType.Flash_Success;
         }
@@ -676,7 +676,7 @@ namespace FPGA_Update
         {
             uint lNumBytesWritten = 0;
             uint uiBytesWritten = 0;
-            byte ucFlaglastateRegister = 0;
+            byte ucFlagStatusRegister = 0;
            
             if (udAddr >= SPICR_EMODE * FlashSectorCount)
                 return ReturnType.Flash_AddressInvalid;
@@ -714,9 +714,9 @@ namespace FPGA_Update
                 retval = ReturnType.Flash_Success;
             }
             WAIT_TILL_Instruction_EXECUTION_COMPLETE(1);
-            FlashReadFlagStatusRegister(ref ucFlaglastateRegister);
+            FlashReadFlagStatusRegister(ref ucFlagStatusRegister);
             FlashClearFlagStatusRegister();
-            if (((ucFlaglastateRegister & SPI_FSR_PROT) != 0) && ((ucFlaglastateRegister & SPI_FSR_PROGRAM) != 0))
+            if (((ucFlagStatusRegister & SPI_FSR_PROT) != 0) && ((ucFlagStatusRegister & SPI_FSR_PROGRAM) != 0))
                 return ReturnType.Flash_SectorProtected;
             return retval;
         }
@@ -725,7 +725,7 @@ namespace FPGA_Update
         {
             uint lNumBytesWritten = 0;
             uint uiBytesWritten = 0;
-            byte ucFlaglastateRegister = 0;
+            byte ucFlagStatusRegister = 0;
 
             if (udAddr >= SPICR_EMODE * FlashSectorCount)
                 return ReturnType.Flash_AddressInvalid;
@@ -777,9 +777,9 @@ namespace FPGA_Update
             }
             ReadFinished = 1;
             WAIT_TILL_Instruction_EXECUTION_COMPLETE(1);
-            FlashReadFlagStatusRegister(ref ucFlaglastateRegister);
+            FlashReadFlagStatusRegister(ref ucFlagStatusRegister);
             FlashClearFlagStatusRegister();
-            if (((ucFlaglastateRegister & SPI_FSR_PROT) != 0) && ((ucFlaglastateRegister & SPI_FSR_PROGRAM) != 0))
+            if (((ucFlagStatusRegister & SPI_FSR_PROT) != 0) && ((ucFlagStatusRegister & SPI_FSR_PROGRAM) != 0))
                 return ReturnType.Flash_SectorProtected;
             return ReturnType.Flash_Success;
         }
@@ -885,9 +885,9 @@ namespace FPGA_Update
                     return retval;
                 else
                 {
-                    byte ucFlaglastateRegister = 0;
-                    FlashReadFlagStatusRegister(ref ucFlaglastateRegister);
-                    if ((ucFlaglastateRegister & 0x01) != 0)
+                    byte ucFlagStatusRegister = 0;
+                    FlashReadFlagStatusRegister(ref ucFlagStatusRegister);
+                    if ((ucFlagStatusRegister & 0x01) != 0)
                         NumAddrByte = 4;
                 }
             }

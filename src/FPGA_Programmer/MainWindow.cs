@@ -74,23 +74,23 @@ namespace FPGA_Update
 
         private void Source_Button_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Forms.OpenFileDialog saveDialog = new System.Windows.Forms.OpenFileDialog();
-            saveDialog.Filter = "FPGA Bin File(*.bin)|*.bin";
-            if (saveDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            System.Windows.Forms.OpenFileDialog openDialog = new System.Windows.Forms.OpenFileDialog();
+            openDialog.Filter = "FPGA Bin File(*.bin)|*.bin";
+            if (openDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                optInfo.SourceBinFile = saveDialog.FileName;
-                SourceLbStatus.Content = saveDialog.FileName;
+                optInfo.SourceBinFile = openDialog.FileName;
+                SourceLbStatus.Content = openDialog.FileName;
             }
         }
 
         private void Sink_Button_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Forms.OpenFileDialog saveDialog = new System.Windows.Forms.OpenFileDialog();
-            saveDialog.Filter = "FPGA Bin File(*.bin)|*.bin";
-            if (saveDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            System.Windows.Forms.OpenFileDialog openDialog = new System.Windows.Forms.OpenFileDialog();
+            openDialog.Filter = "FPGA Bin File(*.bin)|*.bin";
+            if (openDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                optInfo.SinkBinFile = saveDialog.FileName;
-                SinkLbStatus.Content = saveDialog.FileName;
+                optInfo.SinkBinFile = openDialog.FileName;
+                SinkLbStatus.Content = openDialog.FileName;
             }
         }
     }
