@@ -532,7 +532,7 @@ namespace FPGA_Update
         private uint BlockOffset(uint uscSectorNr)
         {
             uint uwBlockOffset;
-            uwBlockOffset = uscSectorNr << (int)FlashSectorSize_bit;
+            uwBlockOffset = uscSectorNr << FlashSectorSize_bit;
             return uwBlockOffset;
         }
 
@@ -556,7 +556,7 @@ namespace FPGA_Update
             EepromWrBuf[0] = SPI_FLASH_INS_SE;
             if (3 == NumAddrByte)
             {
-                EepromWrBuf[1] = (byte)(lAddressTemp >> (int)FlashSectorSize_bit);
+                EepromWrBuf[1] = (byte)(lAddressTemp >> 16);
                 EepromWrBuf[2] = (byte)(lAddressTemp >> 8);
                 EepromWrBuf[3] = (byte)lAddressTemp;
             }
@@ -564,7 +564,7 @@ namespace FPGA_Update
             if (4 == NumAddrByte)
             {
                 EepromWrBuf[1] = (byte)(lAddressTemp >> 24);
-                EepromWrBuf[2] = (byte)(lAddressTemp >> (int)FlashSectorSize_bit);
+                EepromWrBuf[2] = (byte)(lAddressTemp >> 16);
                 EepromWrBuf[3] = (byte)(lAddressTemp >> 8);
                 EepromWrBuf[4] = (byte)lAddressTemp;
             }
@@ -589,7 +589,7 @@ namespace FPGA_Update
             byte ucFlagStatusRegister = 0;
 
             if (uscSectorNr >= FlashSubSectorCount) return ReturnType.Flash_SectorNrInvalid;
-            lAddressTemp = (uscSectorNr << (int)FlashSubSectorSize_bit);
+            lAddressTemp = (uscSectorNr << FlashSubSectorSize_bit);
 
             if (IsFlashBusy()) return ReturnType.Flash_OperationOngoing;
 
@@ -600,7 +600,7 @@ namespace FPGA_Update
             EepromWrBuf[0] = SPI_FLASH_INS_SSE;
             if (3 == NumAddrByte)
             {
-                EepromWrBuf[1] = (byte)(lAddressTemp >> (int)FlashSectorSize_bit);
+                EepromWrBuf[1] = (byte)(lAddressTemp >> 16);
                 EepromWrBuf[2] = (byte)(lAddressTemp >> 8);
                 EepromWrBuf[3] = (byte)lAddressTemp;
             }
@@ -608,7 +608,7 @@ namespace FPGA_Update
             if (4 == NumAddrByte)
             {
                 EepromWrBuf[1] = (byte)(lAddressTemp >> 24);
-                EepromWrBuf[2] = (byte)(lAddressTemp >> (int)FlashSectorSize_bit);
+                EepromWrBuf[2] = (byte)(lAddressTemp >> 16);
                 EepromWrBuf[3] = (byte)(lAddressTemp >> 8);
                 EepromWrBuf[4] = (byte)lAddressTemp;
             }
@@ -678,7 +678,7 @@ namespace FPGA_Update
             uint uiBytesWritten = 0;
             byte ucFlagStatusRegister = 0;
            
-            if (udAddr >= SPICR_EMODE * FlashSectorCount)
+            if (udAddr >= FlashSize)
                 return ReturnType.Flash_AddressInvalid;
             if (IsFlashBusy()) return ReturnType.Flash_OperationOngoing;
             FlashWriteEnable();
@@ -689,7 +689,7 @@ namespace FPGA_Update
             EepromWrBuf[lNumBytesWritten++] = SPI_FLASH_INS_PP;
             if (3 == NumAddrByte)
             {
-                EepromWrBuf[lNumBytesWritten++] = (byte)(udAddr >> (int)FlashSectorSize_bit);
+                EepromWrBuf[lNumBytesWritten++] = (byte)(udAddr >> 16);
                 EepromWrBuf[lNumBytesWritten++] = (byte)(udAddr >> 8);
                 EepromWrBuf[lNumBytesWritten++] = (byte)udAddr;
             }
@@ -697,7 +697,7 @@ namespace FPGA_Update
             if (4 == NumAddrByte)
             {
                 EepromWrBuf[lNumBytesWritten++] = (byte)(udAddr >> 24);
-                EepromWrBuf[lNumBytesWritten++] = (byte)(udAddr >> (int)FlashSectorSize_bit);
+                EepromWrBuf[lNumBytesWritten++] = (byte)(udAddr >> 16);
                 EepromWrBuf[lNumBytesWritten++] = (byte)(udAddr >> 8);
                 EepromWrBuf[lNumBytesWritten++] = (byte)udAddr;
             }
@@ -727,7 +727,7 @@ namespace FPGA_Update
             uint uiBytesWritten = 0;
             byte ucFlagStatusRegister = 0;
 
-            if (udAddr >= SPICR_EMODE * FlashSectorCount)
+            if (udAddr >= FlashSize)
                 return ReturnType.Flash_AddressInvalid;
             if (IsFlashBusy()) return ReturnType.Flash_OperationOngoing;
 
@@ -742,14 +742,14 @@ namespace FPGA_Update
                 WriteBuffer[Length++] = SPI_FLASH_INS_PP;
                 if (3 == NumAddrByte)
                 {
-                    WriteBuffer[Length++] = (byte)(Src >> (int)FlashSectorSize_bit);
+                    WriteBuffer[Length++] = (byte)(Src >> 16);
                     WriteBuffer[Length++] = (byte)(Src >> 8);
                     WriteBuffer[Length++] = (byte)Src;
                 }
                 else if (4 == NumAddrByte)
                 {
                     WriteBuffer[Length++] = (byte)(Src >> 24);
-                    WriteBuffer[Length++] = (byte)(Src >> (int)FlashSectorSize_bit);
+                    WriteBuffer[Length++] = (byte)(Src >> 16);
                     WriteBuffer[Length++] = (byte)(Src >> 8);
                     WriteBuffer[Length++] = (byte)Src;
                 }
@@ -822,7 +822,7 @@ namespace FPGA_Update
             uint lNumBytesWritten = 0;
             ReturnType retval = ReturnType.Flash_Success;
 
-            if (udAddr >= SPICR_EMODE * FlashSectorCount)
+            if (udAddr >= FlashSize)
                 return ReturnType.Flash_AddressInvalid;
             EepromWrBuf = new byte[FlashPageSize + 5];
             EepromRdBuf = new byte[FlashPageSize + 5];
@@ -830,7 +830,7 @@ namespace FPGA_Update
             EepromWrBuf[udNrOfElementsWrote++] = insInstruction;
             if (3 == NumAddrByte)
             {
-                EepromWrBuf[udNrOfElementsWrote++] = (byte)(udAddr >> (int)FlashSectorSize_bit);
+                EepromWrBuf[udNrOfElementsWrote++] = (byte)(udAddr >> 16);
                 EepromWrBuf[udNrOfElementsWrote++] = (byte)(udAddr >> 8);
                 EepromWrBuf[udNrOfElementsWrote++] = (byte)udAddr;
             }
@@ -838,7 +838,7 @@ namespace FPGA_Update
             if (4 == NumAddrByte)
             {
                 EepromWrBuf[udNrOfElementsWrote++] = (byte)(udAddr >> 24);
-                EepromWrBuf[udNrOfElementsWrote++] = (byte)(udAddr >> (int)FlashSectorSize_bit);
+                EepromWrBuf[udNrOfElementsWrote++] = (byte)(udAddr >> 16);
                 EepromWrBuf[udNrOfElementsWrote++] = (byte)(udAddr >> 8);
                 EepromWrBuf[udNrOfElementsWrote++] = (byte)udAddr;
             }
@@ -1026,7 +1026,7 @@ namespace FPGA_Update
             FlashUnlockAllSector();
 
             // 4. Erase block: enable write, erase sectors, wait till erase done
-            uint FlashWriteCount = (uint)(fs.Length + FlashSectorSize - 1) / SPICR_EMODE;
+            uint FlashWriteCount = (uint)(fs.Length + FlashSectorSize - 1) / FlashSectorSize;
             SetLabelValue(lbl, "Erasing Flash Sectors...");
             SetProcValue(pbr,0);
             SetProcMaxValue(pbr, (int)FlashWriteCount);
