@@ -292,7 +292,7 @@ namespace FPGA_Update
             bool retval = true;
             uint lNumBytesWritten = 0;
 
-            if (SLAB_USB_SPI_DLL.SLAB_USB_SPI.CP213x_TransferWrite(g_hUSBHandle, WREN_WBuf, (uint)sizeof(byte), RELEASE_AFTER_TRANSFER == 1, WRITEREAD_MAX_WAIT_MS, ref lNumBytesWritten) != (int)SLAB_USB_SPI_DLL.SLAB_USB_SPI_API_Status.SLAB_USB_SPI_SUCCESS)
+            if (SLAB_USB_SPI_DLL.SLAB_USB_SPI.CP213x_TransferWrite(g_hUSBHandle, WREN_WBuf, WREN_WBufSize, RELEASE_AFTER_TRANSFER == 1, WRITEREAD_MAX_WAIT_MS, ref lNumBytesWritten) != (int)SLAB_USB_SPI_DLL.SLAB_USB_SPI_API_Status.SLAB_USB_SPI_SUCCESS)
             {
                 return false;
             }
@@ -366,11 +366,11 @@ namespace FPGA_Update
             {
                 retval = true;
             }
-            uwDeviceIdentification = EepromRdBuf[3 - 2];
+            uwDeviceIdentification = EepromRdBuf[1];
             uwDeviceIdentification = uwDeviceIdentification << 8;
-            uwDeviceIdentification |= EepromRdBuf[3 - 1];
+            uwDeviceIdentification |= EepromRdBuf[2];
             uwDeviceIdentification = uwDeviceIdentification << 8;
-            uwDeviceIdentification |= EepromRdBuf[3 - 0];
+            uwDeviceIdentification |= EepromRdBuf[3];
             return retval;
         }
 
@@ -735,7 +735,7 @@ namespace FPGA_Update
             byte[] WriteBuffer = new byte[FlashPageSize + 6];
             byte[] ReadBuffer = new byte[WriteBufferLength];
             uint Length = 0;
-            SetProcMaxValue(pbr, (int)(fs.Length / 256));
+            SetProcMaxValue(pbr, (int)(fs.Length / FlashPageSize));
             for (uint Src = 0; Src < fs.Length; )
             {
                 Length = 0;
@@ -887,7 +887,7 @@ namespace FPGA_Update
                 {
                     byte ucFlagStatusRegister = 0;
                     FlashReadFlagStatusRegister(ref ucFlagStatusRegister);
-                    if ((ucFlagStatusRegister & 0x01) != 0)
+                    if ((ucFlagStatusRegister & SPI_FSR_ADDR_MODE) != 0)
                         NumAddrByte = 4;
                 }
             }
