@@ -470,11 +470,8 @@ namespace FPGA_Update
         private bool IsFlashBusy()
         {
             byte ucStatusRegister = 0;
-            byte mask;
-            bool retval = true;
             FlashReadStatusRegister(ref ucStatusRegister);
-            mask = SPI_FLASH_WIP;
-            if ((ucStatusRegister & mask) != 0)
+            if ((ucStatusRegister & SPI_FLASH_WIP) != 0)
                 return true;
             else
                 return false;
@@ -495,20 +492,18 @@ namespace FPGA_Update
             byte l = 0;
             byte n, k;
             uint m, j, i;
-            uint FLASH_SECTOR_SIZE_LOCAL = FlashSectorSize;
-            uint FLASH_SECTOR_COUNT_LOCAL = FlashSectorCount;
 
             FlashWriteEnable();
-            i = address / FLASH_SECTOR_SIZE_LOCAL;
-            j = len / FLASH_SECTOR_SIZE_LOCAL;
-            if (j == 0 || j > FLASH_SECTOR_COUNT_LOCAL)
+            i = address / FlashSectorSize;
+            j = len / FlashSectorSize;
+            if (j == 0 || j > FlashSectorCount)
                 return ReturnType.Flash_AddressInvalid;
-            if ((i != 0) && (i + j != FLASH_SECTOR_COUNT_LOCAL) || (j & (j - 1)) != 0)
+            if ((i != 0) && (i + j != FlashSectorCount) || (j & (j - 1)) != 0)
                 return ReturnType.Flash_AddressInvalid;
-            if (((address / FLASH_SECTOR_SIZE_LOCAL) < FLASH_SECTOR_COUNT_LOCAL / 2)) k = 1; else k = 0;
+            if (((address / FlashSectorSize) < FlashSectorCount / 2)) k = 1; else k = 0;
 
             m = 1;
-            for (n = 1; m <= FLASH_SECTOR_COUNT_LOCAL; m *= 2, n++)
+            for (n = 1; m <= FlashSectorCount; m *= 2, n++)
             {
                 if (j == m)
                 {
@@ -723,7 +718,6 @@ namespace FPGA_Update
 
         private ReturnType fs_FlashGenProgram(uint udAddr, FileStream fs, ProgressBar pbr)
         {
-            uint lNumBytesWritten = 0;
             uint uiBytesWritten = 0;
             byte ucFlagStatusRegister = 0;
 
@@ -731,9 +725,7 @@ namespace FPGA_Update
                 return ReturnType.Flash_AddressInvalid;
             if (IsFlashBusy()) return ReturnType.Flash_OperationOngoing;
 
-            const uint WriteBufferLength = 32;
             byte[] WriteBuffer = new byte[FlashPageSize + 6];
-            byte[] ReadBuffer = new byte[WriteBufferLength];
             uint Length = 0;
             SetProcMaxValue(pbr, (int)(fs.Length / FlashPageSize));
             for (uint Src = 0; Src < fs.Length; )
@@ -870,7 +862,7 @@ namespace FPGA_Update
             SLAB_USB_SPI_DLL.SLAB_USB_SPI.CP213x_SetGpioModeAndLevel(hUSBHandle, SPI_CS_SiLab_2, (byte)SLAB_USB_SPI_DLL.SLAB_USB_SPI.CP213x_GpioMode.PUSH_PULL_OUTPUT, CS2_Level);
             SLAB_USB_SPI_DLL.SLAB_USB_SPI.CP213x_SetGpioModeAndLevel(hUSBHandle, CP213x_INDEX_GPIO_3, (byte)SLAB_USB_SPI_DLL.SLAB_USB_SPI.CP213x_GpioMode.PUSH_PULL_OUTPUT, CS2_Level);
 
-            bool retval = SPI_Interface_Init(hUSBHandle, (byte)(CS1_Level==0 ? SPI_CS_SiLab_1 : SPI_CS_SiLab_2), 0x08, 0x02);
+            bool retval = SPI_Interface_Init(hUSBHandle, CS1_Level==0 ? SPI_CS_SiLab_1 : SPI_CS_SiLab_2, 0x08, 0x02);
 
             if (!retval)
                 return retval;
